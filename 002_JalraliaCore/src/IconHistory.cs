@@ -1,0 +1,7 @@
+namespace Jalralia.Core;
+
+public sealed record IconStyle(string Id,string Name,string Colour);
+/// <summary>
+/// Id presumably matches IconStyle.Id.
+/// </summary>
+public sealed record IconEvent(string Id,DateTime Date);
