@@ -1,3 +1,10 @@
+using System.IO;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Data;
+using System.Windows.Media;
+using System.Windows.Threading;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using Jalralia.Core;

@@ -1,3 +1,4 @@
+using System.IO;
 namespace Jalralia;
 
 public static class QuickStyles
