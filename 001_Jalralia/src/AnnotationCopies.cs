@@ -14,9 +14,7 @@ internal static class AnnotationCopies
         var groups = marks.Where(m => m.GroupId.HasValue).Select(m => m.GroupId!.Value).Distinct().ToDictionary(g => g, _ => Guid.NewGuid());
         return marks.Select(m =>
         {
-            var clone = m.Move(dx, dy) with { Id = Guid.NewGuid() };
-            clone.GroupId = m.GroupId is null ? null : groups[m.GroupId.Value];
-            return clone;
+            return m.Move(dx, dy) with { Id = Guid.NewGuid(), GroupId = m.GroupId is null ? null : groups[m.GroupId.Value] };
         }).ToArray();
     }
 }

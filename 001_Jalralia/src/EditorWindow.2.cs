@@ -130,7 +130,7 @@ public sealed partial class EditorWindow : Window
             {
                 // Crop with a ratio set keeps that aspect while staying inside the image.
                 var fitted = tool == "Crop" && cropRatio > 0
-                    ? SelectionMath.FitRatio(down.X, down.Y, p.X, p.Y, cropRatio, image.PixelWidth, image.PixelHeight) : Geometry.Selection(down.X, down.Y, p.X, p.Y, image.PixelWidth, image.PixelHeight);
+                    ? SelectionMath.FitRatio(down.X, down.Y, p.X, p.Y, cropRatio, image.PixelWidth, image.PixelHeight) : Jalralia.Core.Geometry.Selection(down.X, down.Y, p.X, p.Y, image.PixelWidth, image.PixelHeight);
                 area = new Rect(fitted.X, fitted.Y, fitted.Width, fitted.Height);
             }
         }

@@ -9,6 +9,7 @@ using System.Windows.Media;
 using Color = System.Windows.Media.Color;
 using AppBrushes = System.Windows.Media.Brushes;
 using Point = System.Windows.Point;
+using WpfKey = System.Windows.Input.Key;
 using Jalralia.Core;
 namespace Jalralia;
 
@@ -114,8 +115,8 @@ public sealed partial class EditorWindow : Window
         // Only Shift on its own gives the 10-pixel step. Shift combined with any other modifier
         // moves by 1.
         int step = Keyboard.Modifiers == ModifierKeys.Shift ? 10 : 1;
-        int dx = e.Key == Key.Left ? -step : e.Key == Key.Right ? step : 0;
-        int dy = e.Key == Key.Up ? -step : e.Key == Key.Down ? step : 0;
+        int dx = e.Key == WpfKey.Left ? -step : e.Key == WpfKey.Right ? step : 0;
+        int dy = e.Key == WpfKey.Up ? -step : e.Key == WpfKey.Down ? step : 0;
         // Keys other than the four arrows are not consumed.
         if (dx == 0 && dy == 0) { return false; }
         // The area is converted to whole pixels and moved within the image width and height by
@@ -207,7 +208,7 @@ public sealed partial class EditorWindow : Window
             // A fill counts as present when its alpha is above zero. Turning the switch on copies
             // the stroke colour into the fill, and turning it off stores a fully transparent
             // colour.
-            Check("Fill shape", Parse(m.Fill).A > 0, v => ChangeStyle(x => x with { Fill = v ? Hex(x.Colour) : "#00000000" }, revert: true));
+            Check("Fill shape", Parse(m.Fill).A > 0, v => ChangeStyle(x => x with { Fill = v ? Hex(x.Colour) : "#00000000" }, rebuild: true));
             BuildColourControls(m, ColourTarget.Fill);
             // Fill opacity is offered only while a visible fill exists.
             if (Parse(m.Fill).A > 0)
@@ -225,7 +226,7 @@ public sealed partial class EditorWindow : Window
             {
                 if (ColourPicker.Pick(this, m.LabelColour) is { } c)
                 {
-                    ChangeStyle(x => x with { LabelColour = c }, revert: true);
+                    ChangeStyle(x => x with { LabelColour = c }, rebuild: true);
                 }
             }));
             properties.Children.Add(Ui.Button("Outline colour…", () =>
@@ -234,7 +235,7 @@ public sealed partial class EditorWindow : Window
                 // picker starts from white.
                 if (ColourPicker.Pick(this, Parse(m.Fill).A > 0 ? Hex(Parse(m.Fill)) : "#FFFFFF") is { } c)
                 {
-                    ChangeStyle(x => x with { Fill = c }, revert: true);
+                    ChangeStyle(x => x with { Fill = c }, rebuild: true);
                 }
             }));
             if (selected >= 0)
@@ -319,7 +320,7 @@ public sealed partial class EditorWindow : Window
         }
         if (kind == "Blur")
         {
-            Choose("Style", new[] { "Soft", "Pixelate" }, m.BlurStyle, v => ChangeStyle(x => x with { BlurStyle = v }, revert: true));
+            Choose("Style", new[] { "Soft", "Pixelate" }, m.BlurStyle, v => ChangeStyle(x => x with { BlurStyle = v }, rebuild: true));
             // The upper limit depends on the style: 100 for pixel block size and 50 for soft blur
             // strength.
             Range(m.BlurStyle == "Pixelate" ? "Pixel block size" : "Blur strength",
@@ -371,7 +372,7 @@ public sealed partial class EditorWindow : Window
     {
         // The colour is recorded among recent colours before it is applied to the mark.
         Palettes.Remember(store, value);
-        ChangeStyle(m => AnnotationColours.Apply(m, value, target), revert: true);
+        ChangeStyle(m => AnnotationColours.Apply(m, value, target), rebuild: true);
     }
     void BuildColourControls(Mark m, ColourTarget target)
     {
@@ -476,7 +477,7 @@ public sealed partial class EditorWindow : Window
         // Values are committed on Enter and again when focus leaves, so change can run twice for
         // the same value.
         box.LostKeyboardFocus += (_, _) => commit();
-        box.KeyDown += (_, e) => { if (e.Key == Key.Enter) { commit(); } };
+        box.KeyDown += (_, e) => { if (e.Key == WpfKey.Enter) { commit(); } };
     }
 
     void Check(string text, bool value, Action<bool> change) =>

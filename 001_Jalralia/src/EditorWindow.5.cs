@@ -137,7 +137,7 @@ public sealed partial class EditorWindow
    var byId=originals.ToDictionary(m=>m.Id);
    for(int i=0;i<marks.Count;i++)
     if(byId.TryGetValue(marks[i].Id,out var original))
-     marks[i]=Math.Abs(moved.Dx)<.00001&&Math.Abs(moved.Dy)<.00001?original:original.Move(moved.Dx,moved.Dy);
+     marks[i]=Math.Abs(moved.X)<.00001&&Math.Abs(moved.Y)<.00001?original:original.Move(moved.X,moved.Y);
    // Positions changed, so the cached render is dropped. Committing is left to the caller, which
    // lets drags commit only at the end.
    renderCache=null;
@@ -151,7 +151,7 @@ public sealed partial class EditorWindow
    // Copies are offset 16 px down and right, or less if that would leave the image; the copies
    // then become the selection.
    var moved=Core.AnnotationSelection.ClampMove(boxes,16,16,image.PixelWidth,image.PixelHeight);
-   var copies=AnnotationCopies.Create(selected,moved.Dx,moved.Dy);
+   var copies=AnnotationCopies.Create(selected,moved.X,moved.Y);
    marks.AddRange(copies);SetAnnotationSelection(copies.Select(m=>m.Id));Commit();BuildProperties();
   }
   void OrderAnnotations(bool front)

@@ -26,8 +26,8 @@ public sealed partial class EditorWindow : Window
     const string ElementClipboard = "Jalralia.EditableElements.v1"; readonly StackPanel recentStrip = new() { Orientation = Orientation.Horizontal }; Expander? recentExpander; bool dragging, erased; Point down; Mark? pending, movingOriginal; Mark[]? movingAnnotations; Rect? annotationMarquee; Guid[] marqueeOriginal = []; bool marqueeAdd; Rect? originalArea; int handle; bool moveArea; readonly List<Point> penPoints = [];
     readonly TextBlock documentCaption = new() { FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis, ToolTip = "Active screenshot tab" };
     byte[]? brushMask, brushSource; BitmapSource? brushOriginal; Point brushLast, pointer; bool pixelGesture;
-    readonly StackPanel documentTabs = new() { Orientation = Orientation.Horizontal }; bool switchingDocument; readonly DocumentTabs<EditorDocument> documents; EditorDocument active;
-    readonly Store store; readonly Action saved; readonly EditorSurface surface; readonly StackPanel properties; readonly Dictionary<string, Button> toolButtons = []; readonly TextBlock status; readonly ScrollViewer scroll; readonly Button undo, redo; readonly ComboBox zoom; bool keepToolActive; bool pickingColour; ColourTarget pickingColourTarget; readonly StackPanel toolRail; ColumnDefinition toolbarColumn;
+    readonly StackPanel documentTabs = new() { Orientation = Orientation.Horizontal }; bool switchingDocument; readonly DocumentTabs<EditorDocument> documents = new(); EditorDocument active;
+    readonly Store store; readonly Action saved; readonly EditorSurface surface; readonly StackPanel properties = new(); readonly Dictionary<string, Button> toolButtons = []; readonly TextBlock status = new(); readonly ScrollViewer scroll = new(); readonly Button undo, redo; readonly ComboBox zoom = new(); bool keepToolActive; bool pickingColour; ColourTarget pickingColourTarget; readonly StackPanel toolRail = new(); ColumnDefinition toolbarColumn;
     void BuildArrowProperties(Mark m)
     {
         EndpointChoice("Start", true, ArrowDecorations.Start(m), v => ChangeStyle(x => x with { StartDecoration = v }, false));
@@ -69,10 +69,10 @@ public sealed partial class EditorWindow : Window
         var m = marks[selected]; var bounds = m.Bounds;
         // Position ranges run over the image's pixel size. Width and height start at 1 so an
         // annotation cannot collapse to nothing.
-        Range("X (px)", 0, image.PixelWidth, bounds.X, v => SetPosition(v, null));
-        Range("Y (px)", 0, image.PixelHeight, bounds.Y, v => SetPosition(null, v));
-        Range("Width (px)", 1, image.PixelWidth, bounds.Width, v => SetSize(v, null));
-        Range("Height (px)", 1, image.PixelHeight, bounds.Height, v => SetSize(null, v));
+        Range("X (px)", 0, image.PixelWidth, bounds.X, v => MoveSelectedTo(v, null));
+        Range("Y (px)", 0, image.PixelHeight, bounds.Y, v => MoveSelectedTo(null, v));
+        Range("Width (px)", 1, image.PixelWidth, bounds.Width, v => ResizeSelectedTo(v, null));
+        Range("Height (px)", 1, image.PixelHeight, bounds.Height, v => ResizeSelectedTo(null, v));
         properties.Children.Add(new Border { Height = 1, Background = Ui.Line, Margin = new Thickness(0, 14, 0, 10) });
         if (m.GroupId is not null) properties.Children.Add(Ui.Button("Ungroup", () => GroupAnnotations(false)));
         BuildSelectionCommands();
@@ -80,11 +80,11 @@ public sealed partial class EditorWindow : Window
     void ConfigureCelebrations(DockPanel footer)
     {
         DockPanel.SetDock(achievementNotice, Dock.Top); footer.Children.Insert(0, achievementNotice); achievementNotice.Foreground = Ui.AccentBrush;
-        store.Usage.Changed += OnAchievements;
+        store.Usage.Changed += AnnounceAchievement;
         // The notice hides itself 15 seconds after it was last shown.
         achievementTimer.Tick += (_, _) => { achievementNotice.Visibility = Visibility.Collapsed; achievementTimer.Stop(); };
         // Unsubscribing on close means store usage events no longer reach a window that has gone.
-        Closed += (_, _) => { store.Usage.Changed -= OnAchievements; achievementTimer.Stop(); };
+        Closed += (_, _) => { store.Usage.Changed -= AnnounceAchievement; achievementTimer.Stop(); };
     }
     void CopyElements(bool cut = false)
     {
@@ -156,8 +156,8 @@ public sealed partial class EditorWindow : Window
             menu.AddItem("Delete elements", DeleteAnnotations, true, "Delete");
             menu.AddItem("Group", () => GroupAnnotations(true), elements.Length >= 2, "Ctrl+G");
             menu.AddItem("Ungroup", () => GroupAnnotations(false), elements.Any(m => m.GroupId is not null), "Ctrl+Shift+G");
-            menu.AddItem("Bring to front", () => ReorderAnnotations(1), true);
-            menu.AddItem("Send to back", () => ReorderAnnotations(-1), true);
+            menu.AddItem("Bring to front", () => OrderAnnotations(true), true);
+            menu.AddItem("Send to back", () => OrderAnnotations(false), true);
             // Members of a group count as one object. Aligning needs two objects and distributing
             // needs three.
             var selectedObjects = elements.Select(m => m.GroupId ?? m.Id).Distinct().Count();
@@ -180,7 +180,7 @@ public sealed partial class EditorWindow : Window
             var item = new MenuItem { Header = current, IsCheckable = true, IsChecked = store.Settings.CanvasBackground == current };
             item.Click += (_, _) =>
             {
-                store.Settings.CanvasBackground = current; store.SaveSettings(); ApplyAppearance(); BuildProperties(); Refresh();
+                store.Settings.CanvasBackground = current; store.Save(); ApplyAppearance(); BuildProperties(); Refresh();
                 // The menu is rebuilt and reopened so the tick moves to the background just
                 // chosen. The home window is updated too.
                 var owner = Application.Current.Windows.OfType<HomeWindow>().FirstOrDefault(); owner?.ApplyAppearance(); owner?.Refresh(); CanvasMenu(point);
@@ -325,7 +325,7 @@ public sealed partial class EditorWindow : Window
             // The shaft stops short of its end decorations, so the caps are hit-tested on their
             // own.
             var shaft = ArrowCapGeometry.Shaft(m.X, m.Y, m.X2, m.Y2, ArrowDecorations.Start(m), ArrowDecorations.End(m), m.DecorationSize, Math.Clamp(m.Width, .5, 100));
-            return (shaft.Valid && DistanceToSegment(p, new Point(shaft.Start.X, shaft.Start.Y), new Point(shaft.End.X, shaft.End.Y)) <= tolerance) || ArrowDecorations.Hit(m, p, tolerance);
+            return (shaft.Contiguous && DistanceToSegment(p, new Point(shaft.Start.X, shaft.Start.Y), new Point(shaft.End.X, shaft.End.Y)) <= tolerance) || ArrowDecorations.Hit(m, p, tolerance);
         }
         // Other shapes are hit inside their bounds, padded by 4 screen px.
         var r = m.Bounds; r.Inflate(4 / scale, 4 / scale); return r.Contains(p);

@@ -42,7 +42,7 @@ public static class ElementEffects
         // decides.
         int width = (int)Math.Min(1_000_000, bounds.Width);
         int height = (int)Math.Min(1_000_000, bounds.Height);
-        if (!Geometry.ValidImageSize(width, height))
+        if (!Jalralia.Core.Geometry.ValidImageSize(width, height))
             throw new InvalidOperationException("This element is too large for shadow or glow. Reduce its size or turn its effects off.");
 
         var mask = new DrawingVisual();

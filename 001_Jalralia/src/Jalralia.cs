@@ -97,6 +97,8 @@ public string IconStyle { get; set; } = "teal";
 public string IconCalendarRegion { get; set; } = "za";
 public List<string> IconObservances { get; set; } = [];
 public string IconOverrideDate { get; set; } = "";
+/// <summary>Constants rather than properties, so they are not written to settings.json.</summary>
+public const string FollowTheme = "Follow theme", NoOverride = "";
 public int DelaySeconds { get; set; }
 public string CanvasBackground { get; set; } = "Follow theme";
 public string ThemeId { get; set; } = "obsidian";

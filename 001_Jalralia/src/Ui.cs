@@ -182,7 +182,7 @@ public static class Ui
  public static FrameworkElement Icon(string name,Brush? stroke=null)
  {var data=FluentIcons.Path(name);
   // The "F1 " prefix selects the nonzero fill rule for the parsed geometry.
-  if(data!=null)return new Path{Data=Geometry.Parse("F1 "+data),Fill=stroke??Ink,Width=18,Height=18,Stretch=Stretch.Uniform,VerticalAlignment=VerticalAlignment.Center};
+  if(data!=null)return new Path{Data=System.Windows.Media.Geometry.Parse("F1 "+data),Fill=stroke??Ink,Width=18,Height=18,Stretch=Stretch.Uniform,VerticalAlignment=VerticalAlignment.Center};
   // Path data here is in a 24 by 24 box and drawn as strokes; any name not listed gets a plain
   // square.
   var icon=name switch{
@@ -196,7 +196,7 @@ public static class Ui
    "delete"=>"M3,6 L21,6 M8,6 L8,3 L16,3 L16,6 M6,6 L7,21 L17,21 L18,6 M10,10 L10,17 M14,10 L14,17","rotate"=>"M19,8 A8,8 0 1 0 20,16 M19,2 L19,8 L13,8","resize"=>"M3,10 L3,3 L10,3 M3,3 L10,10 M21,14 L21,21 L14,21 M21,21 L14,14",_=>"M4,4 L20,4 L20,20 L4,20 Z"};
   // Uniform stretch scales the 24 unit drawing into 18 by 18, roughly 0.75 scale, with round caps
   // and joins.
-  return new Path{Data=Geometry.Parse(icon),Stroke=stroke??Ink,StrokeThickness=1.65,StrokeLineJoin=PenLineJoin.Round,StrokeStartLineCap=PenLineCap.Round,StrokeEndLineCap=PenLineCap.Round,Width=18,Height=18,Stretch=Stretch.Uniform,VerticalAlignment=VerticalAlignment.Center};
+  return new Path{Data=System.Windows.Media.Geometry.Parse(icon),Stroke=stroke??Ink,StrokeThickness=1.65,StrokeLineJoin=PenLineJoin.Round,StrokeStartLineCap=PenLineCap.Round,StrokeEndLineCap=PenLineCap.Round,Width=18,Height=18,Stretch=Stretch.Uniform,VerticalAlignment=VerticalAlignment.Center};
  }
  public static TextBlock Label(string text,double size=13)=>new(){Text=text,FontSize=size,Margin=new(5),TextWrapping=TextWrapping.Wrap};
  public static TextBlock Caption(string text)=>new(){Text=text,Foreground=Muted,FontSize=12,Margin=new(5),TextWrapping=TextWrapping.Wrap};

@@ -24,6 +24,8 @@ public static class IconCalendar
         new IconStyle("christmas", "Christmas", "#80DEA5")
     };
 
+    /// <summary>The first regular style: Get's fallback and the Preferences.IconStyle default.</summary>
+    public const string DefaultId = "teal";
     /// <summary>
     /// Lookup is ordinal and case-sensitive; a miss returns the first regular style rather than
     /// null.

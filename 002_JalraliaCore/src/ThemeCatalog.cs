@@ -10,6 +10,8 @@ public static class ThemeCatalog
         new ThemePalette("dusk","Dusk + violet","#191827","#242236","#322D48","#F0EDF8","#B2ABC7","#4D4563","#302B43","#B3A1FF","#211831","#45365F"),
         new ThemePalette("electric","Jalralia Electric","#F3F7FD","#FFFFFF","#E4EBF1","#0B1634","#4C5C70","#008AA6","#D8E0E8","#1265DB","#FFFFFF","#DCECF4")
     });
+    /// <summary>The first theme: Get's fallback and the Preferences.ThemeId default.</summary>
+    public const string DefaultId = "obsidian";
     /// <summary>
     /// A null or unknown id falls back to the first theme. Matching ignores case.
     /// </summary>
