@@ -3,6 +3,9 @@ using Jalralia.Core;
 
 namespace Jalralia;
 
+/// <summary>Which colour of a mark a control or the eyedropper sets: the stroke Colour or the Fill.</summary>
+public enum ColourTarget { Stroke, Fill }
+
 public static class AnnotationColours
 {
     /// <summary>

@@ -270,6 +270,13 @@ public static partial class ProjectFiles
         }
     }
 
+    /// <summary>
+    /// Colours are stored as #RRGGBB; with alpha also as #AARRGGBB, the form the colour converter
+    /// writes and the transparent Fill default takes. Names, short forms and null are refused.
+    /// </summary>
+    internal static bool IsHex(string? value, bool alpha = false) =>
+        value is { Length: 7 or 9 } && value[0] == '#' && (alpha || value.Length == 7) && value.Skip(1).All(char.IsAsciiHexDigit);
+
     internal static void AtomicFile(string path, Action<FileStream> write)
     {
         string fullPath = Path.GetFullPath(path);

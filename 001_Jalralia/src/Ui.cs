@@ -168,6 +168,11 @@ public static class Ui
  /// </summary>
  public static Button Button(string text,Action action,string? tip=null){var b=new Button{Content=text,ToolTip=tip??text,HorizontalContentAlignment=HorizontalAlignment.Left};AutomationProperties.SetName(b,text);b.Click+=(_,_)=>{try{action();}catch(Exception ex){Error(ex);}};return b;}
  /// <summary>
+ /// The canvas menu's entry: like Button, an exception from the action is reported through Error
+ /// instead of reaching the dispatcher. The gesture is only shown; the editor's keys handle it.
+ /// </summary>
+ public static void AddItem(this ContextMenu menu,string header,Action action,bool enabled=true,string? gesture=null){var item=new MenuItem{Header=header,IsEnabled=enabled,InputGestureText=gesture??""};item.Click+=(_,_)=>{try{action();}catch(Exception ex){Error(ex);}};menu.Items.Add(item);}
+ /// <summary>
  /// Content is replaced by an icon and text panel after Button has set the automation name, so
  /// accessibility still reads the plain text.
  /// </summary>
@@ -207,6 +212,11 @@ public static class Ui
  /// application.
  /// </summary>
  public static void Error(Exception ex){StartupLog.Record(ex.ToString());Dialogs.Error(Application.Current?.Windows.Cast<Window>().FirstOrDefault(w=>w.IsActive && w.IsVisible),ex.Message);}
+ /// <summary>
+ /// Reads a numeric field in the invariant culture, the culture the fields display their values
+ /// in; NaN, infinity and values outside min..max (inclusive) are refused.
+ /// </summary>
+ public static bool Number(string text,double min,double max,out double value)=>double.TryParse(text,System.Globalization.NumberStyles.Float,System.Globalization.CultureInfo.InvariantCulture,out value)&&double.IsFinite(value)&&value>=min&&value<=max;
  /// <summary>
  /// Returns the entered text on Apply and null on Cancel, Escape or closing the window. An empty
  /// string is a valid result and differs from null.
