@@ -82,7 +82,7 @@ public sealed partial class EditorWindow : Window
 
         var helpMenu = new ContextMenu { Background = Ui.Panel, Foreground = Ui.Ink, BorderBrush = Ui.Line };
         var help = new MenuItem { Header = "Help · F1" };
-        help.Click += (_, _) => HelpWindow.Show(this, tool);
+        help.Click += (_, _) => ShowTutorial();
         helpMenu.Items.Add(help);
         var about = new MenuItem { Header = "About Jalralia" };
         about.Click += (_, _) => AboutWindow.Show(this, store);

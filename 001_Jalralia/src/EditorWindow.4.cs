@@ -335,6 +335,30 @@ public sealed partial class EditorWindow : Window
             properties.Children.Add(Ui.Button("☆  Save as quick style", () => SaveQuickStyle(Target)));
         }
     }
+    /// <summary>The page that the canvas menu's "Edit annotation / properties" asks for; it only uses Other.</summary>
+    enum MenuDestination { Other }
+    /// <summary>
+    /// Opens the selection's own editor where it has one: text and callouts their text editor,
+    /// steps their value. Anything else shows the style page of the property pane, scrolled to
+    /// its top.
+    /// </summary>
+    void ShowPropertyPage(MenuDestination destination)
+    {
+        string? kind = selected >= 0 ? marks[selected].Tool : null;
+        if (kind is "Text" or "Callout")
+        {
+            EditSelectedText();
+            return;
+        }
+        if (kind == "Step")
+        {
+            EditStepValue();
+            return;
+        }
+        arrangeTab = false;
+        BuildProperties();
+        (properties.Parent as ScrollViewer)?.ScrollToTop();
+    }
     void BuildColourProperties(Mark m)
     {
         properties.Children.Add(Ui.Caption("Colour palette"));
@@ -372,6 +396,17 @@ public sealed partial class EditorWindow : Window
         // The colour is recorded among recent colours before it is applied to the mark.
         Palettes.Remember(store, value);
         ChangeStyle(m => AnnotationColours.Apply(m, value, target), revert: true);
+    }
+    /// <summary>
+    /// Arms the eyedropper: the next press on the image is taken by PointerDown, which samples the
+    /// colour there and applies it to the target.
+    /// </summary>
+    void PickEyedropper(ColourTarget target)
+    {
+        pickingColourTarget = target;
+        pickingColour = true;
+        surface.Cursor = Cursors.Cross;
+        Refresh();
     }
     void BuildColourControls(Mark m, ColourTarget target)
     {

@@ -128,6 +128,17 @@ public sealed partial class EditorWindow
    selectedIds.Clear();selectedIds.UnionWith(Core.AnnotationSelection.Expand(marks.Select(m=>SelectionBox(m)),ids));
    if(selectedIds.Count>0){area=null;ClearPixelSelection();}
   }
+  /// <summary>
+  /// A plain click selects the mark with its group, but keeps the selection when the mark is
+  /// already in it, so a multi-selection can be dragged. With add (Shift) the mark's whole group
+  /// is toggled in or out of the selection.
+  /// </summary>
+  void ClickAnnotation(Mark mark,bool add)
+  {
+   if(!add){if(!selectedIds.Contains(mark.Id))SetAnnotationSelection(new[]{mark.Id});return;}
+   var group=Core.AnnotationSelection.Expand(marks.Select(m=>SelectionBox(m)),new[]{mark.Id});
+   SetAnnotationSelection(selectedIds.Contains(mark.Id)?selectedIds.Except(group).ToArray():selectedIds.Append(mark.Id).ToArray());
+  }
   void MoveAnnotations(Mark[] originals,double dx,double dy)
   {
    var boxes=originals.Select(m=>SelectionBox(m,true));

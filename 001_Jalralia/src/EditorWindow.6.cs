@@ -28,8 +28,8 @@ public sealed partial class EditorWindow : Win.Window {
         WindowStartupLocation = Win.WindowStartupLocation.CenterScreen;
         Ui.Theme(this);
         surface = new EditorSurface(this);
-        undo = CommandIcon("undo", "Undo — Ctrl+Z", () => Restore(history.Undo()));
-        redo = CommandIcon("redo", "Redo — Ctrl+Y", () => Restore(history.Redo()));
+        undo = CommandIcon("undo", "Undo — Ctrl+Z", Undo);
+        redo = CommandIcon("redo", "Redo — Ctrl+Y", Redo);
         var shell = new Controls.DockPanel();
         var editorHeader = EditorHeader();
         Controls.DockPanel.SetDock(editorHeader, Controls.Dock.Top);
@@ -86,7 +86,7 @@ public sealed partial class EditorWindow : Win.Window {
         zoom.SelectionChanged += (_, _) => { if (!switchingDocument && zoom.SelectedIndex >= 0) SetZoom(); };
         zoomPanel.Children.Add(zoom);
         zoomPanel.Children.Add(Ui.Button("+", () => ZoomBy(1.2), "Zoom in — Ctrl++"));
-        zoomPanel.Children.Add(Ui.Button("Fit", () => { zoom.SelectedIndex = 0; SetZoom(); }, "Ctrl+0"));
+        zoomPanel.Children.Add(Ui.Button("Fit", Fit, "Ctrl+0"));
         viewer.Children.Add(zoomPanel);
         viewer.Children.Add(new Controls.Border { BorderBrush = Ui.Line, BorderThickness = new(1), Margin = new(14, 14, 14, 6), Child = scroll });
         Controls.Grid.SetColumn(viewer, 2);

@@ -43,6 +43,8 @@ HashSet<Guid> countedAnnotations{get=>active.countedAnnotations;set=>active.coun
  /// </summary>
  void Commit(){var oldState=history.Current;var newState=Document;if(ReferenceEquals(oldState.Image,newState.Image)&&oldState.Marks.SequenceEqual(newState.Marks))return;committedEdits++;foreach(var mark in newState.Marks.Where(m=>!oldState.Marks.Any(old=>old.Id==m.Id)))if(countedAnnotations.Add(mark.Id))store.Usage.Edit(mark.Tool,0,DateTime.Now);store.Usage.Edit(null,committedEdits,DateTime.Now);history.Push(newState);dirty=true;renderCache=null;Refresh();}
  void Restore(Snapshot s){CancelGesture();image=s.Image;ClearPixelSelection();marks=s.Marks.ToList();area=null;selected=-1;renderCache=null;dirty=true;Refresh();BuildProperties();SetZoom();}
+ void Undo()=>Restore(history.Undo());
+ void Redo()=>Restore(history.Redo());
  void Refresh(){surface.Width=image.PixelWidth;surface.Height=image.PixelHeight;surface.InvalidateVisual();undo.IsEnabled=history.CanUndo;redo.IsEnabled=history.CanRedo;status.Text=$"{(area is {} cs?$"Selection {cs.Width:0} × {cs.Height:0}px":image.PixelWidth+" × "+image.PixelHeight+"px")}   |   Pixel snap · selections   |   {marks.Count} annotations · {selectedIds.Count} selected · {(pickingColour?"Click a colour in the image":tool)}";documentCaption.Text=documentName+(dirty?"   •   Edited":"   •   Saved");Title="Jalralia editor"+(dirty?" • unsaved changes":" • saved");RefreshTabs();}
  /// <summary>
  /// Fit uses the viewport less a 60px margin, with at least 80 per side, and never zooms past 100%.
@@ -50,6 +52,8 @@ HashSet<Guid> countedAnnotations{get=>active.countedAnnotations;set=>active.coun
  /// parsed as percentages with the invariant culture.
  /// </summary>
  void SetZoom(){string text=zoom.SelectedItem?.ToString()??"Fit";scale=text=="Fit"?Math.Min(1,Math.Min(Math.Max(80,scroll.ActualWidth-60)/image.PixelWidth,Math.Max(80,scroll.ActualHeight-60)/image.PixelHeight)):double.Parse(text.TrimEnd('%'),System.Globalization.CultureInfo.InvariantCulture)/100;ApplyScale();}
+ void Fit(){zoom.SelectedIndex=0;SetZoom();}
+ void OneToOne(){zoom.SelectedItem="100%";SetZoom();}
  /// <summary>
  /// Scale stays between 2% and 800%. Near-equal scales skip the new transform to avoid an extra
  /// layout pass.
@@ -112,7 +116,7 @@ HashSet<Guid> countedAnnotations{get=>active.countedAnnotations;set=>active.coun
  // Document switching and F1 come before the text-field check, so they also work while a field has
  // focus.
  if(e.Key==WpfKey.Tab&&Keyboard.Modifiers is ModifierKeys.Control or (ModifierKeys.Control|ModifierKeys.Shift)){CycleDocument(Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)?-1:1);e.Handled=true;return;}if(e.Key==WpfKey.W&&Keyboard.Modifiers==ModifierKeys.Control){CloseDocument(active);e.Handled=true;return;}
- if(e.Key==WpfKey.F1){HelpWindow.Show(this,tool);e.Handled=true;return;}
+ if(e.Key==WpfKey.F1){ShowTutorial();e.Handled=true;return;}
  // Let text fields and drop-downs keep their own text-editing shortcuts.
  if(e.OriginalSource is System.Windows.Controls.Primitives.TextBoxBase or ComboBox){
   return;
@@ -131,20 +135,26 @@ HashSet<Guid> countedAnnotations{get=>active.countedAnnotations;set=>active.coun
   case WpfKey.C:if(SelectedMarks.Length>0)CopyElements(false);else Copy();break;
   case WpfKey.X:CopyElements(true);break;
   case WpfKey.V:PasteClipboard();break;
-  case WpfKey.A:SetAnnotationSelection(marks.Select(m=>m.Id));Refresh();BuildProperties();break;
+  case WpfKey.A:SelectAllAnnotations();break;
   case WpfKey.D:DuplicateAnnotations();break;
   case WpfKey.G:GroupAnnotations(true);break;
-  case WpfKey.Z:Restore(history.Undo());break;
-  case WpfKey.Y:Restore(history.Redo());break;
+  case WpfKey.Z:Undo();break;
+  case WpfKey.Y:Redo();break;
   case WpfKey.OemMinus:case WpfKey.Subtract:ZoomBy(1/1.2);break;
   case WpfKey.OemPlus:case WpfKey.Add:ZoomBy(1.2);break;
-  case WpfKey.D0:case WpfKey.NumPad0:zoom.SelectedIndex=0;SetZoom();break;
+  case WpfKey.D0:case WpfKey.NumPad0:Fit();break;
   case WpfKey.S:Save();break;
  default:return;
  }
  e.Handled=true;
 }
+ void ShowTutorial()=>HelpWindow.Show(this,tool);
+ void SelectAllAnnotations(){SetAnnotationSelection(marks.Select(m=>m.Id));Refresh();BuildProperties();}
  System.Windows.Controls.StackPanel BuildToolRail(){toolRail.ContextMenu=new ContextMenu();var customise=new MenuItem{Header="Customise toolbar…"};customise.Click+=(_,_)=>ToolbarCustomisation.Show(this,store);toolRail.ContextMenu.Items.Add(customise);RefreshToolbar();return toolRail;}
+ /// <summary>
+ /// Applies the stored canvas background by recolouring the canvas brush that the viewer uses.
+ /// </summary>
+ void ApplyAppearance()=>Ui.SetCanvasBackground(store.Settings.CanvasBackground);
  void ApplyToolbarWidth(){if(toolbarColumn is null)return;toolbarColumn.MinWidth=store.Settings.ToolbarIconsOnly?72:155;toolbarColumn.Width=new GridLength(store.Settings.ToolbarIconsOnly?88:180);}
  /// <summary>
  /// Falls back to the select tool if the current tool is now hidden.
