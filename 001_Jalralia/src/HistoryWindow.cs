@@ -30,6 +30,7 @@ public sealed class HistoryWindow:Window
     readonly ComboBox limit=new(){Width=100,Margin=new Thickness(5)};
     readonly ComboBox days=new(){Width=100,Margin=new Thickness(5)};
     readonly List<Button> selectionButtons=[];
+    readonly CheckBox enabled;
 
     HistoryEntry? Selected=>(list.SelectedItem as ListBoxItem)?.Tag as HistoryEntry;
 
@@ -43,7 +44,7 @@ public sealed class HistoryWindow:Window
         StackPanel top=new();
         top.Children.Add(Ui.Label("Capture history",24));
         top.Children.Add(Ui.Caption("History keeps original pixels and editable annotations on this computer. Exported images show the visible edits."));
-        CheckBox enabled=new()
+        enabled=new()
         {
             Content="Keep capture history on this computer",
             IsChecked=history.Enabled,
@@ -185,6 +186,26 @@ public sealed class HistoryWindow:Window
         // the restored selection may not raise the handler in that order.
         foreach(Button button in selectionButtons)button.IsEnabled=Selected is not null;
     }
+
+    /// <summary>
+    /// Called after Preferences are saved, which can change history on or off, its limit and its
+    /// days. Turning the toggle on here runs its handler, which prunes just as a click does.
+    /// </summary>
+    public void Relocalise()
+    {
+        enabled.IsChecked=store.Settings.HistoryEnabled;
+        Choose(limit,store.Settings.HistoryLimit);Choose(days,store.Settings.HistoryDays);
+        Refresh();
+    }
+
+    /// <summary>
+    /// Like the constructor, a value that is not a preset is added in order so it can be selected.
+    /// </summary>
+    static void Choose(ComboBox box,int value)
+    {
+        if(!box.Items.Contains(value))box.Items.Insert(box.Items.Cast<int>().Count(x=>x<value),value);
+        box.SelectedItem=value;
+    }
 }
 
 sealed class UniformGridCompat:System.Windows.Controls.Primitives.UniformGrid
@@ -241,4 +262,7 @@ public sealed class PreviewWindow:Window
         // Preview runs without history pass null for both values, and nothing is deleted then.
         void DeletePending(){if(historyId is not null)history?.Delete(historyId);}
     }
+
+    /// <summary>The theme is the only setting the preview's look depends on.</summary>
+    public void Relocalise()=>Ui.Theme(this);
 }

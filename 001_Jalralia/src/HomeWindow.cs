@@ -314,6 +314,12 @@ public sealed class HomeWindow : Window
     }
     public void ShowHome(){Show();WindowState=WindowState.Normal;Activate();RefreshRecent();}
     /// <summary>
+    /// The editor calls this after its canvas menu changes the background, so the hub follows the
+    /// stored choice and names the palette that is in use now.
+    /// </summary>
+    public void ApplyAppearance(){Ui.SetCanvasBackground(store.Settings.CanvasBackground);themeName.Text=Ui.Palette.Name;}
+    public void Refresh()=>RefreshRecent();
+    /// <summary>
     /// The method is async void and yields during the delay. The capturing flag is what stops a
     /// second hotkey or button press from starting a capture in between.
     /// </summary>
