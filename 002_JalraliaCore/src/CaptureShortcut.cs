@@ -19,7 +19,7 @@ public sealed record CaptureShortcut(uint Modifiers, uint VirtualKey)
     /// The rule the Shortcuts tab states: Print Screen works alone or with Ctrl, Alt and Shift;
     /// letters and digits need at least one of them. The Windows key is never accepted.
     /// </summary>
-    public static bool Allowed(uint modifiers, uint virtualKey) =>
+    internal static bool Allowed(uint modifiers, uint virtualKey) =>
         modifiers <= (Alt | Control | Shift)
         && (virtualKey == PrintScreen || (modifiers != 0 && virtualKey is >= '0' and <= '9' or >= 'A' and <= 'Z'));
 
