@@ -76,6 +76,7 @@ public static class Images
         encoder.Frames.Add(BitmapFrame.Create(output));
         MemoryStream png = new();
         encoder.Save(png);
+        png.Position = 0;
         DataObject data = new();
         data.SetImage(output);
         data.SetData("PNG", png, false);
