@@ -55,10 +55,11 @@ public sealed class OcrService(string executable, string data, string? tempRoot 
             if (process.ExitCode != 0) throw new InvalidOperationException("OCR failed. " + (await error).Trim());
             return new((await text).Trim());
         }
-        catch (InvalidOperationException)
+        catch (Exception error) when (error is InvalidOperationException or OperationCanceledException)
         {
-            // Killing the process surfaces as InvalidOperationException; this maps it back to the
-            // caller's cancellation or to a timeout.
+            // Killing the process surfaces as InvalidOperationException, and the wait itself as
+            // OperationCanceledException; this maps either back to the caller's cancellation or to
+            // a timeout.
             if (cancellation.IsCancellationRequested) throw new OperationCanceledException(cancellation);
             if (timeoutSource.IsCancellationRequested) throw new TimeoutException("OCR took too long.");
             throw;
