@@ -25,11 +25,9 @@ public sealed class CaptureWidget : Window
         // position is saved once the mouse is released, not on every move.
         MouseLeftButtonDown += (_, _) =>
         {
-            DragMove(); KeepOnScreen();
+            DragMove();
             store.Settings.WidgetLeft = Left; store.Settings.WidgetTop = Top; store.Save();
         };
-        // Collapsing, expanding or a changed work area can push the widget past an edge.
-        SizeChanged += (_, _) => KeepOnScreen();
         RefreshControls();
     }
 
@@ -41,7 +39,7 @@ public sealed class CaptureWidget : Window
     {
         var p = store.Settings;
         Topmost = p.WidgetTopmost;
-        Left = p.WidgetLeft; Top = p.WidgetTop; KeepOnScreen();
+        Left = p.WidgetLeft; Top = p.WidgetTop;
         var keys = new[] { p.AreaKey, p.WindowKey, p.FullKey };
         var mode = Array.IndexOf(Modes, p.WidgetMode);
         string Tip(int i) => "Capture " + Names[i].ToLowerInvariant() + " — " + CaptureShortcut.Display(keys[i]);
@@ -80,16 +78,5 @@ public sealed class CaptureWidget : Window
     private static Button IconButton(string icon, string text, Action action)
     {
         var button = Ui.Button(text, action); button.Content = Ui.Icon(icon); button.Padding = new Thickness(8); return button;
-    }
-
-    /// <summary>
-    /// Store does not check the saved position, and a screen may have been removed since, so the
-    /// widget is pulled back inside the primary work area.
-    /// </summary>
-    private void KeepOnScreen()
-    {
-        var area = SystemParameters.WorkArea;
-        Left = Math.Max(area.Left, Math.Min(Left, area.Right - ActualWidth));
-        Top = Math.Max(area.Top, Math.Min(Top, area.Bottom - ActualHeight));
     }
 }

@@ -135,7 +135,7 @@ public sealed partial class EditorWindow : Win.Window {
     public Snapshot Document => new(image, marks.ToArray());
     void BuildEffects(Mark m) {
         properties.Children.Add(new Controls.Border { Height = 1, Background = Ui.Line, Margin = new(0, 10, 0, 2) });
-        Check("Shadow", m.ShadowEnabled, v => ChangeStyle(x => x with { ShadowEnabled = v }));
+        Check("Shadow", m.ShadowEnabled, v => ChangeStyle(x => x with { ShadowEnabled = v }, rebuild: true));
         if (m.ShadowEnabled) {
             var shadowGrid = new Controls.Primitives.UniformGrid { Rows = 3, Columns = 3, Width = 80, Height = 84, HorizontalAlignment = Win.HorizontalAlignment.Left, Margin = new(4) };
             var shadowNames = new[] { "Top left", "Top", "Top right", "Left", "Centre", "Right", "Bottom left", "Bottom", "Bottom right" };
@@ -186,7 +186,7 @@ public sealed partial class EditorWindow : Win.Window {
             properties.Children.Add(Ui.Button("Shadow colour…", () => { var c = ColourPicker.Pick(this, m.ShadowColour); if (c is not null) ChangeStyle(x => x with { ShadowColour = c }); }));
         }
         properties.Children.Add(new Controls.Border { Height = 1, Background = Ui.Line, Margin = new(0, 10, 0, 2) });
-        Check("Glow", m.GlowEnabled, v => ChangeStyle(x => x with { GlowEnabled = v }));
+        Check("Glow", m.GlowEnabled, v => ChangeStyle(x => x with { GlowEnabled = v }, rebuild: true));
         if (m.GlowEnabled) {
             properties.Children.Add(Ui.Button("Glow colour…", () => { var c = ColourPicker.Pick(this, m.GlowColour); if (c is not null) ChangeStyle(x => x with { GlowColour = c }); }));
             Range("Thickness (px)", 0, 30, m.GlowWidth, v => ChangeStyle(x => x with { GlowWidth = v }, false));

@@ -3,7 +3,8 @@ using System.IO;
 namespace Jalralia;
 
 /// <summary>
-/// The in-memory buffer that Grab text encodes its PNG into, so no image file is written for it.
+/// The in-memory buffer that Grab text encodes its PNG into. OcrService writes that PNG to a
+/// temporary file for the OCR helper and deletes the file once it has read it.
 /// Disposing it zeroes the buffer, so the screenshot's pixels do not linger in memory.
 /// </summary>
 public sealed class OcrPngStream : MemoryStream

@@ -52,7 +52,7 @@ public static class WebsiteLinkUi
                 WebsiteProfile profile = await client.Refresh(connection.Verifier, CancellationToken.None);
                 credentials.Save(new ProfileConnection { Verifier = connection.Verifier, Profile = profile });
             }
-            catch (InvalidOperationException ex) when (ex.Message.StartsWith("This connection is no longer active", StringComparison.Ordinal))
+            catch (InvalidOperationException ex) when (ex.Message.StartsWith("This connection is no longer active", StringComparison.Ordinal) || ex.Message.StartsWith("This connection has expired or was revoked", StringComparison.Ordinal))
             {
                 credentials.Forget();
                 throw;

@@ -31,7 +31,7 @@ public sealed class ProfileLinkTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Links_after_approval_then_refreshes_and_disconnects()
+    public async Task LinksAfterApprovalThenRefreshesAndDisconnects()
     {
         var challenge = ProfileLinkChallenge.Create(origin);
         using ProfileLinkClient client = new(origin);
@@ -55,7 +55,7 @@ public sealed class ProfileLinkTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Refuses_an_invalid_verifier_and_a_non_https_origin()
+    public async Task RefusesAnInvalidVerifierAndANonHttpsOrigin()
     {
         using ProfileLinkClient client = new(origin);
         string upper = new('A', 64);
