@@ -11,7 +11,7 @@ public sealed record OcrResult(string Text)
 public sealed class OcrService(string executable, string data, string? tempRoot = null, TimeSpan? timeout = null)
 {
     public const int MaxPngBytes = 33_554_432, MaxTextChars = 1_048_576;
-    private readonly string executable = Path.GetFullPath(executable), data = Path.GetFullPath(data), tempRoot = tempRoot ?? Path.GetTempPath();
+    private readonly string executable = Path.GetFullPath(executable), data = string.IsNullOrWhiteSpace(data) ? data : Path.GetFullPath(data), tempRoot = tempRoot ?? Path.GetTempPath();
     private readonly TimeSpan timeout = timeout ?? TimeSpan.FromSeconds(60);
 
     /// <summary>
@@ -68,16 +68,16 @@ public sealed class OcrService(string executable, string data, string? tempRoot 
         finally
         {
             registration.Dispose();
-            // Kills again in case an exception left the helper running, before its folder is
-            // deleted.
-            if (process is not null) { Kill(process); process.Dispose(); }
+            // Kills again in case an exception left the helper running, and waits for it to exit
+            // so that it no longer holds region.png when its folder is deleted.
+            if (process is not null) { Kill(process, wait: true); process.Dispose(); }
             Directory.Delete(temp, true);
         }
     }
 
-    private static void Kill(Process process)
+    private static void Kill(Process process, bool wait = false)
     {
-        try { if (!process.HasExited) process.Kill(true); }
+        try { if (!process.HasExited) process.Kill(true); if (wait) process.WaitForExit(); }
         catch (InvalidOperationException) { }
         catch (System.ComponentModel.Win32Exception) { }
     }
