@@ -30,7 +30,7 @@ public static class CalloutEditor
     public static Mark EnsureReadableText(Mark m)
     {
         Color fill;
-        try { fill = (Color)ColorConverter.ConvertFromString(m.Fill); }
+        try { fill = ColorConverter.ConvertFromString(m.Fill) as Color? ?? Colors.Transparent; }
         catch (Exception ex) when (ex is FormatException or NotSupportedException or ArgumentException) { fill = Colors.Transparent; }
         var alpha = fill.A / 255d * Math.Clamp(m.FillOpacity, 0, 1);
         byte Over(byte channel) => (byte)Math.Round(channel * alpha + 255 * (1 - alpha));

@@ -21,7 +21,7 @@ public static class CalloutRenderer
     {
         // A fill that does not parse draws no fill, as in the other shapes.
         SolidColorBrush fill;
-        try { fill = new SolidColorBrush((Color)ColorConverter.ConvertFromString(m.Fill)); }
+        try { fill = new SolidColorBrush(ColorConverter.ConvertFromString(m.Fill) as Color? ?? Colors.Transparent); }
         catch (Exception ex) when (ex is FormatException or NotSupportedException or ArgumentException) { fill = new SolidColorBrush(Colors.Transparent); }
         fill.Opacity = Math.Clamp(m.FillOpacity, 0, 1);
         var pen = new Pen(new SolidColorBrush(m.Colour), Math.Clamp(m.Width, .5, 100)) { LineJoin = PenLineJoin.Round };

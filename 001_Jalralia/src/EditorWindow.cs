@@ -240,7 +240,7 @@ public sealed partial class EditorWindow : Window
                     item.Children.Add(new Image { Source = bitmap, Width = 150, Height = 76, Stretch = Stretch.Uniform });
                 }
                 // A locked or malformed capture still belongs in the visible timeline; its thumbnail is not.
-                catch (Exception ex) when (ex is IOException or NotSupportedException) { item.Children.Add(Ui.Caption("Preview unavailable")); }
+                catch (Exception ex) when (ex is IOException or NotSupportedException or FormatException or UnauthorizedAccessException) { item.Children.Add(Ui.Caption("Preview unavailable")); }
                 item.Children.Add(Ui.Caption(e.Created.ToLocalTime().ToString("dd MMM · HH:mm")));
                 // The id is copied into a local so each button opens its own capture.
                 var id = e.Id;

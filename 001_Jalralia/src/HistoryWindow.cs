@@ -161,7 +161,7 @@ public sealed class HistoryWindow:Window
             Image image=new(){Width=168,Height=105,Stretch=Stretch.Uniform,Margin=new Thickness(0,0,12,0)};
             // A missing or unreadable thumbnail leaves the image blank instead of dropping the
             // entry or failing the refresh. Other exception types still propagate.
-            try{image.Source=Images.Load(entry.ThumbnailPath);}catch(Exception x) when(x is IOException or InvalidOperationException or NotSupportedException){}
+            try{image.Source=Images.Load(entry.ThumbnailPath);}catch(Exception x) when(x is IOException or InvalidOperationException or NotSupportedException or UnauthorizedAccessException){}
             row.Children.Add(new Border
             {
                 Background=Ui.CanvasBrush,
