@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using Jalralia.Core;
 
 namespace Jalralia;
@@ -61,7 +62,7 @@ public sealed class CaptureWidget : Window
             Ui.Selected(button, i == mode); bar.Children.Add(button);
         }
         bar.Children.Add(IconButton("resize", "Collapse widget", () => SetCollapsed(true)));
-        var more = new UniformGridCompat();
+        var more = new UniformGrid { Columns = 3 };
         more.Children.Add(Ui.Button("Workspace", home.WidgetWorkspace, "Open the Jalralia workspace"));
         more.Children.Add(Ui.Button("Editor", home.WidgetEditor, "Show the editor, or open an image"));
         more.Children.Add(Ui.Button("Last export", home.WidgetLastExport, "Show the last saved capture"));

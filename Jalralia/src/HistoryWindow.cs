@@ -20,7 +20,7 @@ public sealed class HistoryWindow:Window
     };
     readonly ListBox list=new()
     {
-        Background=Ui.Dark,
+        Background=Ui.SurfaceBase,
         Foreground=Ui.Ink,
         BorderThickness=new Thickness(0),
         HorizontalContentAlignment=HorizontalAlignment.Stretch
@@ -191,7 +191,7 @@ public sealed class HistoryWindow:Window
     /// Called after Preferences are saved, which can change history on or off, its limit and its
     /// days. Turning the toggle on here runs its handler, which prunes just as a click does.
     /// </summary>
-    public void Relocalise()
+    public void ApplyPreferences()
     {
         enabled.IsChecked=store.Settings.HistoryEnabled;
         Choose(limit,store.Settings.HistoryLimit);Choose(days,store.Settings.HistoryDays);
@@ -206,11 +206,6 @@ public sealed class HistoryWindow:Window
         if(!box.Items.Contains(value))box.Items.Insert(box.Items.Cast<int>().Count(x=>x<value),value);
         box.SelectedItem=value;
     }
-}
-
-sealed class UniformGridCompat:System.Windows.Controls.Primitives.UniformGrid
-{
-    public UniformGridCompat(){Columns=3;}
 }
 
 public sealed class PreviewWindow:Window
@@ -264,5 +259,5 @@ public sealed class PreviewWindow:Window
     }
 
     /// <summary>The theme is the only setting the preview's look depends on.</summary>
-    public void Relocalise()=>Ui.Theme(this);
+    public void ApplyPreferences()=>Ui.Theme(this);
 }

@@ -125,9 +125,9 @@ catch{File.Copy(SettingsFile,SettingsFile+".invalid-"+DateTime.Now.ToString("yyy
 // Saves straight away only when the migration changed something; once CapturePreferenceVersion
 // reaches 1 it returns false, so later launches do not save here.
 if(Settings.MigrateCapturePreferences())Save();
-const string electric="automate";
-if(string.Equals(Settings.ThemeId,electric,StringComparison.OrdinalIgnoreCase))Settings.ThemeId="electric";
-if(string.Equals(Settings.ActivePalette,electric,StringComparison.OrdinalIgnoreCase))Settings.ActivePalette="Jalralia Electric";
+const string legacyElectric="automate";
+if(string.Equals(Settings.ThemeId,legacyElectric,StringComparison.OrdinalIgnoreCase))Settings.ThemeId="electric";
+if(string.Equals(Settings.ActivePalette,legacyElectric,StringComparison.OrdinalIgnoreCase))Settings.ActivePalette="Jalralia Electric";
 // Trims the name, strips control characters and keeps at most 40 characters; a null name from the
 // file becomes empty.
 Settings.PreferredName=new string((Settings.PreferredName??"").Trim().Where(c=>!char.IsControl(c)).Take(40).ToArray());

@@ -17,7 +17,7 @@ public static class Ui
 {
  static bool stylesReady;
  public static ThemePalette Palette { get; private set; } = ThemeCatalog.Get(null);
- public static readonly SolidColorBrush Dark = new(), Panel=new(), Elevated=new(), Ink=new(), Muted=new(), Line=new(), CanvasBrush = new(), AccentBrush=new(), AccentInk=new(), Selection=new();
+ public static readonly SolidColorBrush SurfaceBase = new(), Panel=new(), Elevated=new(), Ink=new(), Muted=new(), Line=new(), CanvasBrush = new(), AccentBrush=new(), AccentInk=new(), Selection=new();
  public static Color Accent => AccentBrush.Color;
  static string canvasBackground = "Follow theme";
  public static void SetCanvasBackground(string? choice)
@@ -53,7 +53,7 @@ public static class Ui
  {
   Palette=ThemeCatalog.Get(id);
   foreach (var (resource, brush, value) in new[] {
-   ("SurfaceBase", Dark, Palette.Background), ("Surface", Panel, Palette.Surface),
+   ("SurfaceBase", SurfaceBase, Palette.Background), ("Surface", Panel, Palette.Surface),
    ("Elevated", Elevated, Palette.Elevated), ("Ink", Ink, Palette.Text), ("Muted", Muted, Palette.Muted),
    ("Line", Line, Palette.Border), ("Canvas", CanvasBrush, Palette.Canvas), ("Accent", AccentBrush, Palette.Accent),
    ("AccentInk", AccentInk, Palette.AccentText), ("Selection", Selection, Palette.Selection)
@@ -89,7 +89,7 @@ public static class Ui
  /// and styles exist first.
  /// </summary>
  public static void Theme(Window w){if(!stylesReady)ApplyTheme(Palette.Id);
-  w.Background=Dark; w.Foreground=Ink; w.Icon=Brand.WindowIcon(); w.FontFamily=new("Segoe UI"); w.FontSize=13;
+  w.Background=SurfaceBase; w.Foreground=Ink; w.Icon=Brand.WindowIcon(); w.FontFamily=new("Segoe UI"); w.FontSize=13;
   w.UseLayoutRounding=true; w.SnapsToDevicePixels=true;
  }
  /// <summary>
