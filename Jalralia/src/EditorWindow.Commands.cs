@@ -66,7 +66,7 @@ HashSet<Guid> countedAnnotations{get=>active.countedAnnotations;set=>active.coun
  /// must run first so the scroll extent already reflects the new transform, or the offset would be
  /// clamped to the old extent. Clearing the zoom box marks the scale as custom.
  /// </summary>
- void ZoomBy(double factor,MediaPoint? pointer=null){var anchor=pointer??new MediaPoint(scroll.ViewportWidth/2,scroll.ViewportHeight/2);var old=scale;var previous=(scroll.HorizontalOffset+anchor.X)/old;var vertical=(scroll.VerticalOffset+anchor.Y)/old;scale=Math.Clamp(scale*factor,.02,8);zoom.SelectedIndex=-1;ApplyScale();scroll.UpdateLayout();scroll.ScrollToHorizontalOffset(previous*scale-anchor.X);scroll.ScrollToVerticalOffset(vertical*scale-anchor.Y);status.Text=$"Zoom {scale*100:0}% · {image.PixelWidth} × {image.PixelHeight}px";}
+ void ZoomBy(double factor,MediaPoint? pointer=null){var anchor=pointer??new MediaPoint(scroll.ViewportWidth/2,scroll.ViewportHeight/2);var old=scale;var horizontal=(scroll.HorizontalOffset+anchor.X)/old;var vertical=(scroll.VerticalOffset+anchor.Y)/old;scale=Math.Clamp(scale*factor,.02,8);zoom.SelectedIndex=-1;ApplyScale();scroll.UpdateLayout();scroll.ScrollToHorizontalOffset(horizontal*scale-anchor.X);scroll.ScrollToVerticalOffset(vertical*scale-anchor.Y);status.Text=$"Zoom {scale*100:0}% · {image.PixelWidth} × {image.PixelHeight}px";}
  /// <summary>
  /// The rendered image is cached. Every path that changes the image or marks sets renderCache to
  /// null.
@@ -183,7 +183,7 @@ HashSet<Guid> countedAnnotations{get=>active.countedAnnotations;set=>active.coun
    item.Click+=(_,_)=>SelectTool(id);hidden.Items.Add(item);
   }
   // Adds a disabled item so the menu is never empty.
-  if(hidden.Items.Count==0){var d=new MenuItem{Header="All tools are visible",IsEnabled=false};hidden.Items.Add(d);}
+  if(hidden.Items.Count==0){hidden.Items.Add(new MenuItem{Header="All tools are visible",IsEnabled=false});}
   moreTools.Click+=(_,_)=>hidden.IsOpen=true;moreTools.ContextMenu=hidden;toolRail.Children.Add(moreTools);
   toolRail.Children.Add(Ui.Button(store.Settings.ToolbarIconsOnly?"⚙":"Customise toolbar…",()=>ToolbarCustomisation.Show(this,store),"Customise toolbar"));
   ApplyToolbarWidth();UpdateToolSelection();

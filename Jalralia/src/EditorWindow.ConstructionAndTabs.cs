@@ -195,8 +195,7 @@ public sealed partial class EditorWindow : Win.Window {
         }
     }
     Controls.ScrollViewer DocumentTabStrip() {
-        var viewer = new Controls.ScrollViewer { Content = documentTabs, HorizontalScrollBarVisibility = Controls.ScrollBarVisibility.Auto, VerticalScrollBarVisibility = Controls.ScrollBarVisibility.Disabled, Margin = new(14, 8, 14, 0) };
-        return viewer;
+        return new Controls.ScrollViewer { Content = documentTabs, HorizontalScrollBarVisibility = Controls.ScrollBarVisibility.Auto, VerticalScrollBarVisibility = Controls.ScrollBarVisibility.Disabled, Margin = new(14, 8, 14, 0) };
     }
     public void OpenDocument(WpfImaging.BitmapSource bitmap, Snapshot? document = null, HistoryStore? captureHistory = null, string? historyId = null, string? displayName = null) {
         var next = documents.Open(new EditorDocument(bitmap, store, document, captureHistory, historyId, displayName));

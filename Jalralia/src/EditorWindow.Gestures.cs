@@ -83,7 +83,7 @@ public sealed partial class EditorWindow : Window
             {
                 if (handle < 0) ClickAnnotation(marks[hitIndex], addSelection);
                 if (addSelection) { BuildProperties(); Refresh(); e.Handled = true; return; }
-                // Under C# precedence this reads (a && b && Tool is "Text") or "Callout".
+                // "or" combines the patterns, so this reads a && b && Tool is ("Text" or "Callout").
                 if (e.ClickCount == 2 && selected >= 0 && marks[selected].Tool is "Text" or "Callout") { EditSelectedText(); return; }
                 if (e.ClickCount == 2 && selected >= 0 && marks[selected].Tool == "Step") { EditStepValue(); return; }
                 if (handle >= 0) movingOriginal = marks[selected];

@@ -128,7 +128,7 @@ public sealed partial class EditorWindow : Window
         {
             var item = new MenuItem { Header = label };
             // Capture is handled by the home window. If none is open, the menu item does nothing.
-            item.Click += (_, _) => ((HomeWindow)Application.Current.Windows.OfType<HomeWindow>().FirstOrDefault())?.BeginCapture(value);
+            item.Click += (_, _) => Application.Current.Windows.OfType<HomeWindow>().FirstOrDefault()?.BeginCapture(value);
             captureMenu.Items.Add(item);
         }
         var capture = Ui.Action("region", "Capture ▾", () => captureMenu.IsOpen = true, true);
@@ -176,7 +176,6 @@ public sealed partial class EditorWindow : Window
             // image.
             CancelGesture();
             var source = Flatten();
-            var documentName = active.documentName;
             // Only the rectangular area crops the source. A colour selection still sends the whole
             // image.
             if (area is { } region)
@@ -189,14 +188,14 @@ public sealed partial class EditorWindow : Window
             }
             if (!OcrService.ValidInput(source.PixelWidth, source.PixelHeight, 1))
                 throw new InvalidOperationException("Grab text accepts up to 40 million pixels and 16000 pixels per side. Select a smaller rectangle.");
-            // Keep OCR pixels in memory. No temporary or shareable image file is written.
+            // Keep OCR pixels in memory; the only file is OcrService's temporary PNG, deleted once read.
             var encoder = new PngBitmapEncoder();
             encoder.Frames.Add(BitmapFrame.Create(source));
             using var stream = new OcrPngStream();
             encoder.Save(stream);
-            // The encoded PNG is capped at 32 MiB, which is 32 << 20 = 33,554,432 bytes, on top of
+            // The encoded PNG is capped at OcrService.MaxPngBytes (32 MiB), on top of
             // the pixel-count check.
-            if (stream.Length > 32 << 20)
+            if (stream.Length > OcrService.MaxPngBytes)
                 throw new InvalidOperationException("Grab text PNG is larger than 32 MB. Select a smaller rectangle.");
             new OcrReviewWindow(this, stream.ToArray(), source.PixelWidth, source.PixelHeight, documentName).Show();
         }

@@ -31,13 +31,12 @@ public sealed partial class EditorWindow : Window
             new RectangleGeometry(new Rect(0, 0, 8, 8))));
         group.Children.Add(new GeometryDrawing(dark, null,
             new RectangleGeometry(new Rect(8, 8, 8, 8))));
-        DrawingBrush brush = new(group)
+        return new DrawingBrush(group)
         {
             TileMode = TileMode.Tile,
             ViewportUnits = BrushMappingMode.Absolute,
             Viewport = new Rect(0, 0, 16, 16)
         };
-        return brush;
     }
 
     void DrawPixels(DrawingContext dc)

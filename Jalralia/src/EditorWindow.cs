@@ -81,7 +81,7 @@ public sealed partial class EditorWindow : Window
     {
         DockPanel.SetDock(achievementNotice, Dock.Top); footer.Children.Insert(0, achievementNotice); achievementNotice.Foreground = Ui.AccentBrush;
         store.Usage.Changed += AnnounceAchievement;
-        // The notice hides itself 15 seconds after it was last shown.
+        // The notice hides itself 10 seconds (the constructor's timer) after it was last shown.
         achievementTimer.Tick += (_, _) => { achievementNotice.Visibility = Visibility.Collapsed; achievementTimer.Stop(); };
         // Unsubscribing on close means store usage events no longer reach a window that has gone.
         Closed += (_, _) => { store.Usage.Changed -= AnnounceAchievement; achievementTimer.Stop(); };

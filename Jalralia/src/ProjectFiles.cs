@@ -261,7 +261,7 @@ public static partial class ProjectFiles
                 || !IsHex(mark.ShadowColour, true) || !IsHex(mark.GlowColour, true))
                 throw new InvalidDataException("Invalid annotation effects.");
             if (mark.Text == null || mark.Text.Length > 1_000_000
-                || mark.Rtf == null || mark.Rtf.Length > 2_097_152
+                || mark.Rtf == null || mark.Rtf.Length > RichTextEditor.MaximumRtfLength
                 || mark.FontFamily == null || mark.FontFamily.Length > 200
                 || !new[] { "Circle", "Square", "Rounded square", "Diamond" }.Contains(mark.Shape)
                 || !new[] { "Soft", "Pixelate" }.Contains(mark.BlurStyle)

@@ -31,7 +31,7 @@ public static class RichTextEditor
     /// <summary>
     /// This counts RTF characters. With the Latin-1 mapping used below, that equals the byte count.
     /// </summary>
-    const int MaximumRtfLength = 2 * 1024 * 1024;
+    internal const int MaximumRtfLength = 2 * 1024 * 1024;
     /// <summary>
     /// Cached visuals are keyed by the Mark instance, not by its value. An edited mark made with
     /// "with" is a new instance, so it gets a fresh visual, and an entry goes away once its mark is
