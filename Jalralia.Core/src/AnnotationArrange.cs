@@ -115,19 +115,19 @@ public static class AnnotationSelection
         {
             // An unknown action falls through both switches and yields zero deltas for every
             // member.
-            var serialized = u.Bounds;
+            var unitBounds = u.Bounds;
             double x = action switch
             {
-                "Align left" => bounds.X - serialized.X,
-                "Align centre" => bounds.X + bounds.Width / 2 - serialized.X - serialized.Width / 2,
-                "Align right" => bounds.Right - serialized.Right,
+                "Align left" => bounds.X - unitBounds.X,
+                "Align centre" => bounds.X + bounds.Width / 2 - unitBounds.X - unitBounds.Width / 2,
+                "Align right" => bounds.Right - unitBounds.Right,
                 _ => 0
             };
             double y = action switch
             {
-                "Align top" => bounds.Y - serialized.Y,
-                "Align middle" => bounds.Y + bounds.Height / 2 - serialized.Y - serialized.Height / 2,
-                "Align bottom" => bounds.Bottom - serialized.Bottom,
+                "Align top" => bounds.Y - unitBounds.Y,
+                "Align middle" => bounds.Y + bounds.Height / 2 - unitBounds.Y - unitBounds.Height / 2,
+                "Align bottom" => bounds.Bottom - unitBounds.Bottom,
                 _ => 0
             };
             result.AddRange(u.Members.Select(b => new AnnotationDelta(b.Id, x, y)));

@@ -16,7 +16,7 @@ public static class ArrowCapGeometry
     {
         // Both caps are validated first, so a bad style or size throws even for a zero-length
         // line.
-        Build(start!, x, y, x2, y2, size); Build(end!, x2, y2, x, y, size);
+        Build(start, x, y, x2, y2, size); Build(end, x2, y2, x, y, size);
         if (!double.IsFinite(width) || width <= 0) throw new ArgumentException("Invalid stroke width.");
         double a = x2 - x, b = y2 - y, length = Math.Sqrt(a * a + b * b);
         if (length < 0.000001) return (new(x, y), new(x2, y2), false);

@@ -82,8 +82,8 @@ public static class IconCalendar
     {
         int a = year % 19, b = year / 100, c = year % 100, d = b / 4, e = b % 4, f = (b + 8) / 25, g = (b - f + 1) / 3;
         int h = (19 * a + b - d - g + 15) % 30, i = c / 4, k = c % 4, l = (32 + 2 * e + 2 * i - h - k) % 7, m = (a + 11 * h + 22 * l) / 451;
-        // Month and day come from one value: for 2024, h + l - 7m + 114 = 96, giving month 96 / 31
-        // = 3 and day 96 % 31 + 1 = 4... and so on per year.
+        // Month and day come from one value: for 2024, h + l - 7m + 114 = 123, giving month 123 / 31
+        // = 3 and day 123 % 31 + 1 = 31.
         return new(year, (h + l - 7 * m + 114) / 31, (h + l - 7 * m + 114) % 31 + 1);
     }
 }

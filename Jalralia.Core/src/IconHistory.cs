@@ -2,6 +2,6 @@ namespace Jalralia.Core;
 
 public sealed record IconStyle(string Id,string Name,string Colour);
 /// <summary>
-/// Id presumably matches IconStyle.Id.
+/// Id matches IconStyle.Id.
 /// </summary>
 public sealed record IconEvent(string Id,DateTime Date);

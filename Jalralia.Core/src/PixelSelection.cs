@@ -2,14 +2,14 @@ namespace Jalralia.Core;
 
 public static class PixelSelection
 {
-    private static void Mask(byte[]? mask)
+    private static void ValidateMask(byte[]? mask)
     {
         if (mask is null || mask.Length is < 1 or > 40_000_000) throw new ArgumentException("Invalid mask.", nameof(mask));
     }
 
-    private static void Dimensions(byte[] mask, int width, int height)
+    private static void ValidateDimensions(byte[] mask, int width, int height)
     {
-        Mask(mask);
+        ValidateMask(mask);
         if (!Geometry.ValidImageSize(width,height) || mask.Length != (long)width*height) throw new ArgumentException("Mask dimensions do not match.");
     }
     public static byte[] Select(byte[] bgra,int width,int height,int x,int y,int tolerance,bool contiguous)
@@ -50,16 +50,16 @@ public static class PixelSelection
     }
     public static void Combine(byte[] current,byte[] incoming,string mode)
     {
-        Mask(current); Mask(incoming);
+        ValidateMask(current); ValidateMask(incoming);
         if (current.Length!=incoming.Length) throw new ArgumentException("Masks must have equal lengths.");
         if (mode is not ("replace" or "add" or "union" or "subtract")) throw new ArgumentException("Unknown selection mode.",nameof(mode));
         // "add" and "union" behave the same, taking the larger value; "subtract" floors at 0.
         for (int i=0;i<current.Length;i++) current[i]=mode is "replace" ? incoming[i] : mode is "subtract" ? (byte)Math.Max(0,current[i]-incoming[i]) : Math.Max(current[i],incoming[i]);
     }
-    public static void Invert(byte[] mask) { Mask(mask); for (int i=0;i<mask.Length;i++) mask[i]=(byte)(255-mask[i]); }
+    public static void Invert(byte[] mask) { ValidateMask(mask); for (int i=0;i<mask.Length;i++) mask[i]=(byte)(255-mask[i]); }
     public static PixelRect Bounds(byte[] mask,int width,int height)
     {
-        Dimensions(mask,width,height);
+        ValidateDimensions(mask,width,height);
         int minX=width,minY=height,maxX=-1,maxY=-1;
         for (int i=0;i<mask.Length;i++) if (mask[i]!=0) { int x=i%width, y=i/width; minX=Math.Min(minX,x); maxX=Math.Max(maxX,x); minY=Math.Min(minY,y); maxY=Math.Max(maxY,y); }
         // An empty mask gives a zero-size rectangle at the origin.
@@ -67,7 +67,7 @@ public static class PixelSelection
     }
     public static void Apply(byte[] pixels,byte[] mask,byte b,byte g,byte r,byte a)
     {
-        Mask(mask); if (pixels is null || pixels.Length!=(long)mask.Length*4) throw new ArgumentException("Pixel and mask counts do not match.",nameof(pixels));
+        ValidateMask(mask); if (pixels is null || pixels.Length!=(long)mask.Length*4) throw new ArgumentException("Pixel and mask counts do not match.",nameof(pixels));
         var color=new byte[]{b,g,r};
         for (int i=0;i<mask.Length;i++)
         {
@@ -84,7 +84,7 @@ public static class PixelSelection
     }
     public static void Brush(byte[] mask,int width,int height,double x,double y,double size,bool square,double softness)
     {
-        Dimensions(mask,width,height);
+        ValidateDimensions(mask,width,height);
         if (!double.IsFinite(x)||!double.IsFinite(y)||!double.IsFinite(size)||size<=0||!double.IsFinite(softness)||softness is< 0 or > 1) throw new ArgumentException("Invalid brush geometry or softness.");
         double radius=size/2.0, solid=radius*(1-softness);
         // Pixel centres lie at +0.5, so the bounds include exactly the pixels whose centre can

@@ -51,13 +51,13 @@ public static class SelectionMath
         var (ratioWidth, ratioHeight) = RatioUnit(ratio);
         // Sizes are whole multiples of the smallest integer unit, so the ratio stays exact. For
         // 16:9 with 100x50 of room, the scale is min(6, 5) = 5, giving 80x45.
-        var fixedBoxScale = ratioWidth > 0 ? Math.Min(maxWidth / ratioWidth, maxHeight / ratioHeight) : 0;
+        var maxScale = ratioWidth > 0 ? Math.Min(maxWidth / ratioWidth, maxHeight / ratioHeight) : 0;
         int width, height;
-        if (fixedBoxScale > 0)
+        if (maxScale > 0)
         {
             var desiredScale = Math.Max((double)desiredWidth / ratioWidth, (double)desiredHeight / ratioHeight);
             // At least one unit. The 1e-9 keeps a value like 2.9999999999 from flooring to 2.
-            var scale = (int)Math.Min(fixedBoxScale, Math.Max(1, Math.Floor(desiredScale + 1e-9)));
+            var scale = (int)Math.Min(maxScale, Math.Max(1, Math.Floor(desiredScale + 1e-9)));
             width = ratioWidth * scale;
             height = ratioHeight * scale;
         }
@@ -65,10 +65,10 @@ public static class SelectionMath
         {
             // Fallback when no unit is found. It works in height, then rounds and clamps each side
             // to at least 1 pixel, so the ratio is only approximate.
-            var desiredDiagonal = Math.Max(desiredWidth / ratio, desiredHeight);
-            var constrainedDiagonal = Math.Min(desiredDiagonal, Math.Min(maxHeight, maxWidth / ratio));
-            width = (int)Math.Clamp(Math.Round(constrainedDiagonal * ratio), 1, maxWidth);
-            height = (int)Math.Clamp(Math.Round(constrainedDiagonal), 1, maxHeight);
+            var targetHeight = Math.Max(desiredWidth / ratio, desiredHeight);
+            var constrainedHeight = Math.Min(targetHeight, Math.Min(maxHeight, maxWidth / ratio));
+            width = (int)Math.Clamp(Math.Round(constrainedHeight * ratio), 1, maxWidth);
+            height = (int)Math.Clamp(Math.Round(constrainedHeight), 1, maxHeight);
         }
         return new(signX < 0 ? x - width : x, signY < 0 ? y - height : y, width, height);
     }
