@@ -29,9 +29,7 @@ public static class CalloutEditor
     /// </summary>
     public static Mark EnsureReadableText(Mark m)
     {
-        Color fill;
-        try { fill = ColorConverter.ConvertFromString(m.Fill) as Color? ?? Colors.Transparent; }
-        catch (Exception ex) when (ex is FormatException or NotSupportedException or ArgumentException) { fill = Colors.Transparent; }
+        Color fill = RichTextEditor.ReadColour(m.Fill, Colors.Transparent);
         var alpha = fill.A / 255d * Math.Clamp(m.FillOpacity, 0, 1);
         byte Over(byte channel) => (byte)Math.Round(channel * alpha + 255 * (1 - alpha));
         var shown = $"#{Over(fill.R):X2}{Over(fill.G):X2}{Over(fill.B):X2}";

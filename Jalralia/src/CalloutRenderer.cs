@@ -20,9 +20,7 @@ public static class CalloutRenderer
     public static void Draw(DrawingContext dc, Mark m)
     {
         // A fill that does not parse draws no fill, as in the other shapes.
-        SolidColorBrush fill;
-        try { fill = new SolidColorBrush(ColorConverter.ConvertFromString(m.Fill) as Color? ?? Colors.Transparent); }
-        catch (Exception ex) when (ex is FormatException or NotSupportedException or ArgumentException) { fill = new SolidColorBrush(Colors.Transparent); }
+        var fill = new SolidColorBrush(RichTextEditor.ReadColour(m.Fill, Colors.Transparent));
         fill.Opacity = Math.Clamp(m.FillOpacity, 0, 1);
         var pen = new Pen(new SolidColorBrush(m.Colour), Math.Clamp(m.Width, .5, 100)) { LineJoin = PenLineJoin.Round };
         dc.DrawGeometry(fill, pen, Geometry(m));

@@ -360,5 +360,5 @@ public static class RichTextEditor
     /// <summary>
     /// Unparseable or null colour strings give the fallback instead of throwing.
     /// </summary>
-    static Color ReadColour(string? value, Color fallback) { try { return ColorConverter.ConvertFromString(value) as Color? ?? fallback; } catch (Exception ex) when (ex is FormatException or NotSupportedException or ArgumentException) { return fallback; } }
+    internal static Color ReadColour(string? value, Color fallback) { try { return ColorConverter.ConvertFromString(value) as Color? ?? fallback; } catch (Exception ex) when (ex is FormatException or NotSupportedException or ArgumentException) { return fallback; } }
 }
