@@ -15,15 +15,13 @@ public sealed class ProfileCredentials
     private string FilePath => Path.Combine(store.DataPath, "profile-link.bin");
 
     /// <summary>
-    /// Writes to a temporary file and then moves it over the old one, as Store.Save does, so a
-    /// failed write leaves the previous connection intact. Failures are left to the caller.
+    /// Written through a temporary file and a move (ProjectFiles.AtomicFile), so a failed write
+    /// leaves the previous connection intact. Failures are left to the caller.
     /// </summary>
     public void Save(ProfileConnection connection)
     {
         byte[] data = ProtectedData.Protect(JsonSerializer.SerializeToUtf8Bytes(connection), null, DataProtectionScope.CurrentUser);
-        string tmp = FilePath + ".tmp";
-        File.WriteAllBytes(tmp, data);
-        File.Move(tmp, FilePath, true);
+        ProjectFiles.AtomicFile(FilePath, stream => stream.Write(data));
     }
 
     /// <summary>
